@@ -1,0 +1,11 @@
+namespace SelraNia.Distribution.Service {
+  using System.Linq;
+  using System.Web;
+  using SelraNia.Server.Internet.Smtp;
+  public interface IDistributor {
+    void Initialize(DistributionService service);
+    bool Distribute(SelraNia.Server.Logic.DistributionEventArgs args);
+    bool SendMail(string from, string to, string subject, string body);
+    void Finish();
+  }
+}

@@ -1,0 +1,3 @@
+namespace SelraNia.Distribution.Service {
+  internal enum DistributionLogLevel { Debug, Info, Warn, Error, Fatal }
+}
