@@ -1,7 +1,6 @@
 namespace SelraNia.Distribution.Service {
   using System.Linq;
   using System.Web;
-  using SelraNia.Server.Internet.Smtp;
   public interface IDistributor {
     void Initialize(DistributionService service);
     bool Distribute(SelraNia.Server.Logic.DistributionEventArgs args);
