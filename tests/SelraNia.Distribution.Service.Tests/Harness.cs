@@ -213,6 +213,8 @@ namespace SelraNia.Distribution.Service.Tests
         private static string Decode(string message)
         {
             message = System.Text.RegularExpressions.Regex.Replace(message, @"=\?utf-8\?B\?([^?]*)\?=", m => Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[1].Value)), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            message = System.Text.RegularExpressions.Regex.Replace(message, @"(Content-Transfer-Encoding: quoted-printable\r?\n(?:[^\r\n]+\r?\n)*\r?\n)((?:(?!--)[^\n]*\n)+)",
+                m => m.Groups[1].Value + System.Text.RegularExpressions.Regex.Replace(m.Groups[2].Value.Replace("=\n", ""), "=([0-9A-F]{2})", h => ((char)Convert.ToInt32(h.Groups[1].Value, 16)).ToString()), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             return System.Text.RegularExpressions.Regex.Replace(message, @"(Content-Transfer-Encoding: base64\r?\n(?:[^\r\n]+\r?\n)*\r?\n)([A-Za-z0-9+/=\r\n]+)",
                 m => m.Groups[1].Value + Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[2].Value.Replace("\r", "").Replace("\n", ""))) + "\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
