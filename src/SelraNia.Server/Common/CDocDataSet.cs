@@ -58,7 +58,7 @@ namespace SelraNia.Common.ClientDataSets
             public bool IsCustomTemplateNameNull() { return IsNull("CustomTemplateName"); }
             public long CreatedBy { get { return (long)this["CreatedBy"]; } }
             public bool IsCreatedByNull() { return IsNull("CreatedBy"); }
-            public long CreateByDelegate { get { return (long)this["CreateByDelegate"]; } }
+            public long CreateByDelegate { get { return this["CreateByDelegate"] as long? ?? 0; } }
             public bool IsCreateByDelegateNull() { return IsNull("CreateByDelegate"); }
             public long ModifiedBy { get { return (long)this["ModifiedBy"]; } }
             public bool IsModifiedByNull() { return IsNull("ModifiedBy"); }
