@@ -74,6 +74,7 @@ namespace SelraNia.Distribution.Service.Tests
                 Assert.Contains("filename=plan.txt", mail);
                 Assert.Contains("zipped plan", mail);
                 Assert.Contains("raw data", mail);
+                Assert.Contains("Priority: urgent", mail);
             }
         }
 

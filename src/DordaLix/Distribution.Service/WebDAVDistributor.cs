@@ -1851,6 +1851,7 @@ namespace SelraNia.Distribution.Service.WebDAV
                 message.Subject = strSubject.Replace("”", "\"").Replace("’", "'");
                 CommonValidator.ValidateSubjectLimit(ref message, this.smtpSubjectLimit);
                 setMessageBody(ref message, msg);
+                message.Priority = msg.Importance == MailImportance.High ? MailPriority.High : msg.Importance == MailImportance.Low ? MailPriority.Low : MailPriority.Normal;
 
                 if (obj is WdeEmail)
                 {
