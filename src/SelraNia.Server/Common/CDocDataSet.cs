@@ -46,15 +46,15 @@ namespace SelraNia.Common.ClientDataSets
             public long DocID { get { return (long)this["DocID"]; } }
             public int DocType { get { return (int)this["DocType"]; } }
             public bool IsDocTypeNull() { return IsNull("DocType"); }
-            public string Subject { get { return (string)this["Subject"]; } }
-            public string DescriptionHTML { get { return (string)this["DescriptionHTML"]; } set { this["DescriptionHTML"] = value; } }
+            public string Subject { get { return this["Subject"] as string; } }
+            public string DescriptionHTML { get { return this["DescriptionHTML"] as string; } set { this["DescriptionHTML"] = value; } }
             public int Status { get { return (int)this["Status"]; } }
             public bool IsStatusNull() { return IsNull("Status"); }
             public int UserStatus { get { return (int)this["UserStatus"]; } }
             public bool IsUserStatusNull() { return IsNull("UserStatus"); }
             public int Priority { get { return (int)this["Priority"]; } }
             public long CustomTemplateID { get { return (long)this["CustomTemplateID"]; } }
-            public string CustomTemplateName { get { return (string)this["CustomTemplateName"]; } }
+            public string CustomTemplateName { get { return this["CustomTemplateName"] as string; } }
             public bool IsCustomTemplateNameNull() { return IsNull("CustomTemplateName"); }
             public long CreatedBy { get { return (long)this["CreatedBy"]; } }
             public bool IsCreatedByNull() { return IsNull("CreatedBy"); }
@@ -84,21 +84,21 @@ namespace SelraNia.Common.ClientDataSets
             public bool IsEndDateNull() { return IsNull("EndDate"); }
             public DateTime DecidedOn { get { return (DateTime)this["DecidedOn"]; } }
             public bool IsDecidedOnNull() { return IsNull("DecidedOn"); }
-            public string AppearsIn { get { return (string)this["AppearsIn"]; } }
+            public string AppearsIn { get { return this["AppearsIn"] as string; } }
             public bool IsAppearsInNull() { return IsNull("AppearsIn"); }
-            public string Recipients { get { return (string)this["Recipients"]; } }
+            public string Recipients { get { return this["Recipients"] as string; } }
             public bool IsRecipientsNull() { return IsNull("Recipients"); }
-            public string Viewers { get { return (string)this["Viewers"]; } }
+            public string Viewers { get { return this["Viewers"] as string; } }
             public bool IsViewersNull() { return IsNull("Viewers"); }
-            public string DecidedBy { get { return (string)this["DecidedBy"]; } }
+            public string DecidedBy { get { return this["DecidedBy"] as string; } }
             public bool IsDecidedByNull() { return IsNull("DecidedBy"); }
-            public string Participants { get { return (string)this["Participants"]; } }
+            public string Participants { get { return this["Participants"] as string; } }
             public bool IsParticipantsNull() { return IsNull("Participants"); }
-            public string Absents { get { return (string)this["Absents"]; } }
+            public string Absents { get { return this["Absents"] as string; } }
             public bool IsAbsentsNull() { return IsNull("Absents"); }
-            public string Agenda { get { return (string)this["Agenda"]; } }
+            public string Agenda { get { return this["Agenda"] as string; } }
             public bool IsAgendaNull() { return IsNull("Agenda"); }
-            public string ScratchPad { get { return (string)this["ScratchPad"]; } }
+            public string ScratchPad { get { return this["ScratchPad"] as string; } }
             public bool IsScratchPadNull() { return IsNull("ScratchPad"); }
             public long MinutedBy { get { return (long)this["MinutedBy"]; } }
             public bool IsMinutedByNull() { return IsNull("MinutedBy"); }
@@ -125,8 +125,8 @@ namespace SelraNia.Common.ClientDataSets
         {
             public UsersRow(DataRowBuilder builder) : base(builder) { }
             public long PrincipalID { get { return (long)this["PrincipalID"]; } }
-            public string PrincipalName { get { return (string)this["PrincipalName"]; } }
-            public string JobTitle { get { return (string)this["JobTitle"]; } }
+            public string PrincipalName { get { return this["PrincipalName"] as string; } }
+            public string JobTitle { get { return this["JobTitle"] as string; } }
         }
 
         public class CustomFieldsDataTable : TypedTable<CustomFieldsRow>
@@ -140,12 +140,12 @@ namespace SelraNia.Common.ClientDataSets
             public long DocID { get { return (long)this["DocID"]; } }
             public long FieldID { get { return (long)this["FieldID"]; } set { this["FieldID"] = value; } }
             public long PrincipalID { get { return (long)this["PrincipalID"]; } }
-            public string StringValue { get { return (string)this["StringValue"]; } }
+            public string StringValue { get { return this["StringValue"] as string; } }
             public int IntValue { get { return (int)this["IntValue"]; } }
             public double FloatValue { get { return (double)this["FloatValue"]; } }
             public DateTime DateValue { get { return (DateTime)this["DateValue"]; } }
-            public string FieldName { get { return (string)this["FieldName"]; } }
-            public string FieldDisplayString { get { return (string)this["FieldDisplayString"]; } }
+            public string FieldName { get { return this["FieldName"] as string; } }
+            public string FieldDisplayString { get { return this["FieldDisplayString"] as string; } }
             public int FieldUsage { get { return (int)this["FieldUsage"]; } }
             public int FieldDataType { get { return (int)this["FieldDataType"]; } }
         }
@@ -159,7 +159,7 @@ namespace SelraNia.Common.ClientDataSets
         {
             public AttachmentsRow(DataRowBuilder builder) : base(builder) { }
             public long AttachID { get { return (long)this["AttachID"]; } }
-            public string Name { get { return (string)this["Name"]; } }
+            public string Name { get { return this["Name"] as string; } }
             public int AttachType { get { return (int)this["AttachType"]; } }
         }
 
@@ -187,7 +187,7 @@ namespace SelraNia.Common.ClientDataSets
             public long TransactionID { get { return (long)this["TransactionID"]; } }
             public bool IsTransactionIDNull() { return IsNull("TransactionID"); }
             public long PrincipalID { get { return (long)this["PrincipalID"]; } }
-            public string Text { get { return (string)this["Text"]; } }
+            public string Text { get { return this["Text"] as string; } }
         }
     }
 }
