@@ -35,7 +35,8 @@ namespace SelraNia.Common.Entities
         private DocRight RightOf(long principalID) { return DocAccessRights.FirstOrDefault(r => r.PrincipalID == principalID); }
         private long[] RightsOf(DocRightsEnum right) { return DocAccessRights.Where(r => r.AccessRight == right).Select(r => r.PrincipalID).ToArray(); }
 
-        public bool CanViewDoc { get { return CreatedBy == Session.PrincipalID || RightOf(Session.PrincipalID) != null; } }
+        /// <summary>The session's principal, or the account a delegate acts for, created the document or has a right on it.</summary>
+        public bool CanViewDoc { get { return new[] { Session.PrincipalID, Session.AccountID }.Any(id => CreatedBy == id || RightOf(id) != null); } }
         public bool IsInRecycleFolder { get { return FolderID(Session.PrincipalID) == (long)SpecialFoldersEnum.RecycleBin; } }
         public bool IsRecipient { get { return Recipients.Contains(Session.PrincipalID); } }
         public bool IsViewer { get { return Viewers.Contains(Session.PrincipalID); } }
