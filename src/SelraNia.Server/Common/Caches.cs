@@ -132,6 +132,7 @@ namespace SelraNia.Common.Entities
             principal.PrincipalType = (PrincipalTypeEnum)(int)row["principal_type"];
             principal.PrincipalName = row["name"] as string;
             principal.EmailPrimary = row["email"] as string;
+            principal.JobTitle = row["job_title"] as string;
             principal.NotificationEmailAddress = row["notification_email"] as string;
             principal.Interface = row["interface"] as string ?? "en-US";
             principal.MailboxURI = row["mailbox_uri"] as string;

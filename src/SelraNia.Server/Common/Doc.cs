@@ -28,6 +28,9 @@ namespace SelraNia.Common.Entities
         internal DateTime? CreatedOn { get; set; }
         internal DateTime? DueDate { get; set; }
 
+        /// <summary>Neither completed, ended nor deleted.</summary>
+        internal bool IsOpen { get { return Status != StatusEnum.Completed && Status != StatusEnum.Ended && Status != StatusEnum.Deleted; } }
+
         public long[] Recipients { get { return RightsOf(DocRightsEnum.ActionItem); } }
         public long[] Viewers { get { return RightsOf(DocRightsEnum.View); } }
 
@@ -85,7 +88,7 @@ namespace SelraNia.Common.Entities
 
         public int ToInt()
         {
-            bool open = doc.Status != StatusEnum.Completed && doc.Status != StatusEnum.Ended && doc.Status != StatusEnum.Deleted;
+            bool open = doc.IsOpen;
             int actions = 1; // view
             if (open) actions |= 2 | 4; // add activity, edit
             if (open && doc.DocType == DocTypeEnum.Task) actions |= 8 | 16; // reject, complete

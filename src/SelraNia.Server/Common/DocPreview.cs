@@ -27,7 +27,7 @@ namespace SelraNia.Common.DocPreview
         public string GetHtml(CDocDataSet ds, bool forPrint)
         {
             CDocDataSet.DocsRow doc = ds.PrimaryDoc;
-            StringBuilder html = Page(doc, ds);
+            StringBuilder html = Page(doc);
             html.Append("<table>");
             Row(html, null, "Type", Shared.Resources.Enums.DocTypeEnum.ResourceManager.GetString(((DocTypeEnum)doc.DocType).ToString()));
             Row(html, null, "Status", Shared.Resources.Enums.StatusEnum.ResourceManager.GetString(((StatusEnum)doc.Status).ToString()));
@@ -62,12 +62,12 @@ namespace SelraNia.Common.DocPreview
         /// <summary>The thin preview: subject and a link only.</summary>
         public static string HostPreviewThin(CDocDataSet ds, bool hasWebAccess, long userID, PreviewHost host)
         {
-            StringBuilder html = Page(ds.PrimaryDoc, ds);
+            StringBuilder html = Page(ds.PrimaryDoc);
             if (hasWebAccess) html.AppendFormat("<div><a href=\"selrania://item/{0}\">Open</a></div>", ds.PrimaryDoc.DocID);
             return html.Append("<!--FOOTER--></div></body></html>").ToString();
         }
 
-        private static StringBuilder Page(CDocDataSet.DocsRow doc, CDocDataSet ds)
+        private static StringBuilder Page(CDocDataSet.DocsRow doc)
         {
             string dir = System.Threading.Thread.CurrentThread.CurrentUICulture.TextInfo.IsRightToLeft ? "rtl" : "ltr";
             return new StringBuilder("<html><head><meta charset=\"utf-8\" /></head><body><div dir=\"" + dir + "\"><!--HEADER-->")

@@ -27,6 +27,7 @@ namespace SelraNia.Common.Entities
         public string MailNickname { get; set; }
         public string ExchangeAddress { get; set; }
         public bool WorkOffline { get; set; }
+        internal string JobTitle { get; set; }
         public List<Principal> Delegates { get; set; } = new List<Principal>();
         internal Dictionary<long, string> DelegateNotificationEmailAddresses { get; } = new Dictionary<long, string>();
 

@@ -17,7 +17,7 @@ namespace SelraNia.Server.Data
             long principalID = CommonSessionInfo.Current.PrincipalID;
             CDocDataSet ds = new CDocDataSet();
             Template template = doc.CustomTemplateID > 0 ? TemplateCache.GetTemplate(doc.CustomTemplateID) : null;
-            bool open = doc.Status != StatusEnum.Completed && doc.Status != StatusEnum.Ended && doc.Status != StatusEnum.Deleted;
+            bool open = doc.IsOpen;
             Func<long[], string> names = ids => string.Join(", ", PrincipalCache.GetPrincipals(ids).Select(p => p.PrincipalName));
             CDocDataSet.DocsRow row = (CDocDataSet.DocsRow)ds.Docs.NewRow();
             row["DocID"] = doc.EntityID;
@@ -48,7 +48,7 @@ namespace SelraNia.Server.Data
             users.AddRange(doc.DocAccessRights.Select(r => r.PrincipalID));
             foreach (Principal p in PrincipalCache.GetPrincipals(users.Distinct().ToArray()))
             {
-                ds.Users.Rows.Add(p.EntityID, p.PrincipalName, Db.Scalar("select job_title from principals where principal_id = @p0", p.EntityID) as string);
+                ds.Users.Rows.Add(p.EntityID, p.PrincipalName, p.JobTitle);
             }
             foreach (DocCustomField f in doc.DocCustomFields)
             {
