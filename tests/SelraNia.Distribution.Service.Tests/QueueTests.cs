@@ -76,13 +76,15 @@ namespace SelraNia.Distribution.Service.Tests
             long past = DateTimeOffset.UtcNow.AddMinutes(-10).UtcTicks;
             Db.Exec("insert into qrtz_job_details values ('SelraNiaScheduler', 'report', 'reports', null, 'Quartz.IJob, Quartz', true, false, false, false, null)");
             Db.Exec("insert into qrtz_triggers values ('SelraNiaScheduler', 'daily', 'reports', 'report', 'reports', null, @p0, null, 5, 'WAITING', 'CRON', @p0, null, null, 0, null)", past);
-            Db.Exec("insert into qrtz_cron_triggers values ('SelraNiaScheduler', 'daily', 'reports', '0 0 3 * * ?', 'UTC')");
+            Db.Exec("insert into qrtz_cron_triggers values ('SelraNiaScheduler', 'daily', 'reports', '0 0 3 * * ?', 'Asia/Tokyo')");
+            DateTime tokyoThree = DateTime.UtcNow.Date.AddHours(18); // 03:00 in Tokyo, which keeps no summer time
+            if (tokyoThree <= DateTime.UtcNow) tokyoThree = tokyoThree.AddDays(1);
             using (var service = new ServiceRun(new Dictionary<string, string> { ["PausePendingScheduledReportsOnStartUp"] = "true" }))
             {
                 service.Start();
                 service.WaitForLog("Checking distribution queue.", 3);
                 Assert.Equal("WAITING", Db.Scalar("select trigger_state from qrtz_triggers"));
-                Assert.True((long)Db.Scalar("select next_fire_time from qrtz_triggers") > DateTimeOffset.UtcNow.UtcTicks);
+                Assert.Equal(tokyoThree.Ticks, (long)Db.Scalar("select next_fire_time from qrtz_triggers"));
                 Assert.Equal(DBNull.Value, Db.Scalar("select prev_fire_time from qrtz_triggers"));
                 service.Stop();
             }

@@ -100,9 +100,11 @@ namespace SelraNia.Server.Data.Dashboard
             {
                 foreach (QRTZ_SR_TRIGGER trigger in triggers)
                 {
-                    object cron = Db.Scalar("select cron_expression from qrtz_cron_triggers where sched_name = @p0 and trigger_name = @p1 and trigger_group = @p2",
+                    DataTable cron = Db.Query("select cron_expression, time_zone_id from qrtz_cron_triggers where sched_name = @p0 and trigger_name = @p1 and trigger_group = @p2",
                         trigger.SCHED_NAME, trigger.TRIGGER_NAME, trigger.TRIGGER_GROUP);
-                    DateTimeOffset? next = cron == null ? null : new Quartz.CronExpression((string)cron).GetNextValidTimeAfter(DateTimeOffset.UtcNow);
+                    Quartz.CronExpression expression = cron.Rows.Count == 0 ? null : new Quartz.CronExpression((string)cron.Rows[0][0]);
+                    if (expression != null && cron.Rows[0][1] is string zone) expression.TimeZone = Quartz.Util.TimeZoneUtil.FindTimeZoneById(zone);
+                    DateTimeOffset? next = expression?.GetNextValidTimeAfter(DateTimeOffset.UtcNow);
                     Db.Execute("update qrtz_triggers set trigger_state = 'WAITING', next_fire_time = coalesce(@p3, next_fire_time) where sched_name = @p0 and trigger_name = @p1 and trigger_group = @p2 and trigger_state = 'PAUSED'",
                         trigger.SCHED_NAME, trigger.TRIGGER_NAME, trigger.TRIGGER_GROUP, next.HasValue ? (object)next.Value.UtcTicks : null);
                 }
