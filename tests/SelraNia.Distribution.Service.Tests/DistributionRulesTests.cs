@@ -105,18 +105,18 @@ namespace SelraNia.Distribution.Service.Tests
         public void PreviewHidesRuleAndSeparatorFieldsLinksToTheWebAndLeavesOutLaterActivities()
         {
             Db.Exec("update docs set custom_template_id = 9 where doc_id = 100");
-            Db.Exec("insert into template_fields (template_id, field_id, position, usage, data_type, extra, default_value) values (9, 7, 1, 1, 0, '', null), (9, 5, 2, 1, 4, 'ABSeperator_2', 'Details'), (9, 8, 3, 1, 0, '', null)");
+            Db.Exec("insert into template_fields (template_id, field_id, position, usage, data_type, extra, default_value) values (9, 7, 1, 1, 0, '', null), (9, 5, 2, 1, 4, 'ABSeperator_2', 'Details'), (9, 8, 3, 1, 0, '', null), (9, 6, 4, 1, 0, '', null)"); // field 6 has no value
             Db.Exec("insert into template_rules values (9, 'View', 8, 7, '250')");
             Db.Exec("update principals set is_web_client = true, has_web_access = true where principal_id = 2");
             Db.Exec("insert into settings values ('SelraNia.Server', 'WebAccessUrl', 'http://web.example.com/SelraNia')");
-            Db.Exec("insert into activities values (1, 100, 3, 1, 'earlier note'), (2, 100, 9, 1, 'later note')");
+            Db.Exec("insert into activities values (1, 100, 3, 1, 'earlier <i>note</i>'), (2, 100, 9, 1, 'later note')");
             DocumentTests.Entry(100, 2, 1, 0);
             Db.Exec("update distribution_queue set event_timestamp = 5");
             string mail = Assert.Single(Run(1));
             Assert.Contains("<tr id=\"field_8\" style=\"display:none\">", mail);
             Assert.Contains(";display: none;\">ABSeperator_2</td><td><div  >Details<div>____", mail);
             Assert.Contains("target=\"_blank\" href=\"http://web.example.com/SelraNia/item/100\"", mail);
-            Assert.Contains("earlier note", mail);
+            Assert.Contains("earlier &lt;i&gt;note&lt;/i&gt;", mail);
             Assert.DoesNotContain("later note", mail);
         }
 

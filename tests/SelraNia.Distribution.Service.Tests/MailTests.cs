@@ -36,7 +36,7 @@ namespace SelraNia.Distribution.Service.Tests
                 "\"Subject\":\"Quarter\\r\\nreport\",\"Body\":\"<html>Hello [AB_RECIPIENT] <img src=\\\"data:image/png;base64,iVBORw0KGgo=\\\" /></html>\"," +
                 "\"Attachments\":[{\"Name\":\"notes.txt\",\"Data\":\"aGVsbG8=\"}]}");
             using (var smtp = new SmtpSink())
-            using (var service = Started(smtp))
+            using (var service = Started(smtp, new Dictionary<string, string> { ["wdeEmailEncoding"] = "" }))
             {
                 List<string> mails = smtp.WaitFor(2);
                 service.WaitFor(log => (long)Db.Scalar("select count(*) from distribution_queue") == 0);

@@ -14,10 +14,10 @@ namespace SelraNia.Distribution.Service.Tests
         [Fact]
         public void HandledEntriesAreDeletedFailingOnesRetriedThenDropped()
         {
-            // a Template entry is handled in SMTP mode; no document 404 exists; InfoCenter has no distributor
+            // a Template entry is handled in SMTP mode; no document 404 exists; InfoCenter has no distributor; "Broken" lacks its "@"
             Db.Exec("insert into distribution_queue (entry_id, service_id, entity_id, entity_type) values (1, 1, 7, 2), (2, 1, 404, 1), (3, 1, 8, 6), (4, 2, 404, 1), (5, 1, 9, 2)");
             Db.Exec("update distribution_queue set handled_by = 1 where entry_id = 5");
-            using (var service = new ServiceRun(new Dictionary<string, string> { ["RetryInterval"] = "0", ["RetriesLimit"] = "2" }))
+            using (var service = new ServiceRun(new Dictionary<string, string> { ["RetryInterval"] = "0", ["RetriesLimit"] = "2", ["Distributors"] = "Broken,SelraNia.Distribution.Service@WebDAV.WebDAVDistributor" }))
             {
                 service.Start();
                 service.WaitForLog("Number of retries exceeded its limit.", 2);

@@ -37,7 +37,7 @@ namespace SelraNia.Distribution.Service.Tests
         {
             DocumentTests.Task(100, "Budget review", 10, 2, 2);
             Db.Exec("insert into doc_rights (doc_id, principal_id, access_right) values (100, 3, 1)");
-            Db.Exec("insert into doc_custom_fields (doc_id, field_id, string_value, field_name) values (100, 77, '1,4', 'Owners')");
+            Db.Exec("insert into doc_custom_fields (doc_id, field_id, string_value, field_name) values (100, 77, '1,4,', 'Owners')");
             Reminder(100, 4, new long[] { 2 });
             Reminder(100, 5, new long[] { 0 }, 3);
             Reminder(100, 5, new long[] { 0 }, 77);

@@ -1550,7 +1550,7 @@ namespace SelraNia.Distribution.Service.WebDAV
                     {
                         if (field.FieldID == args.CustomFieldToSend)
                         {
-                            string[] prins = field.StringValue.Split(new char[] { ',' });
+                            string[] prins = field.StringValue.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                             long[] l = Array.ConvertAll<string, long>(prins, new Converter<string, long>(long.Parse));
                             recipients = SelraNia.Common.Entities.PrincipalCache.GetPrincipals(l);
                         }
@@ -1873,7 +1873,7 @@ namespace SelraNia.Distribution.Service.WebDAV
                     }
                 }
 
-                message.SubjectEncoding = Encoding.GetEncoding(emailEncoding);
+                message.SubjectEncoding = string.IsNullOrEmpty(emailEncoding) ? Encoding.UTF8 : Encoding.GetEncoding(emailEncoding);
                 message.BodyEncoding = message.SubjectEncoding;
                 message.IsBodyHtml = IsTextHtml(message.Body);
 
@@ -1928,6 +1928,7 @@ namespace SelraNia.Distribution.Service.WebDAV
                     service.WriteLogEntry(string.Format("Failed to send SMTP mail from {0} to {1}.", message.From, message.To), DistributionLogLevel.Error, e);
                     result = false;
                 }
+                message.Dispose();
             }
             else if (obj is WdeEmail)
             {
@@ -2044,12 +2045,12 @@ namespace SelraNia.Distribution.Service.WebDAV
                 lock (wdeQueue)
                 {
                     obj = wdeQueue.Count == 0 ? null : wdeQueue.Dequeue();
+                    if (obj == null) wdeReset.Reset();
                 }
 
                 if (obj == null)
                 {
                     service.WriteLogEntry(EVENT_QUEUE_EMPTY, DistributionLogLevel.Debug);
-                    wdeReset.Reset();
                     wdeReset.WaitOne();
                     continue;
                 }
@@ -2321,6 +2322,7 @@ namespace SelraNia.Distribution.Service.WebDAV
                     Item item = WebModal.Modal.GetItem(principal.EntityID, doc.PrimaryDoc.DocID, true, -1, false, null, null, true);
 
                     List<Field> seperatorFields = new List<Field>();
+                    List<string> seperatorDivs = new List<string>();
 
                     string agr = System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName;
                     string dir = agr.Equals("he", StringComparison.InvariantCultureIgnoreCase) ? "rtl" : "ltr";
@@ -2364,6 +2366,7 @@ namespace SelraNia.Distribution.Service.WebDAV
                             foreach (FieldsRelation field in template.FieldRelations.Where(f => f.Usage == (int)FieldUsageEnum.ItemCondition || f.Usage == (int)FieldUsageEnum.ItemRequirement))
                             {
                                 Field currentFieldInfo = template.Fields.FirstOrDefault(f => f.FieldID == field.FieldID);
+                                int rowsBefore = doc.CustomFields.Count;
                                 if (AllrowsArr.ContainsKey(field.FieldID))
                                 {
                                     if (addDiv)
@@ -2402,13 +2405,15 @@ namespace SelraNia.Distribution.Service.WebDAV
                                                 break;
                                         }
                                         div2 += "</div>";
+                                        seperatorDivs.Add(div2);
 
                                         object[] rowArr = new object[11] { doc.Docs[0].DocID, currentFieldInfo.FieldID, 0, div2, null, 
                                 null, null, currentFieldInfo.Extra ,div2, field.Usage, currentFieldInfo.DataType};
                                         doc.CustomFields.Rows.Add(rowArr);
                                     }
                                 }
-                                doc.CustomFields[doc.CustomFields.Count - 1].FieldID = field.FieldID;
+                                if (doc.CustomFields.Count > rowsBefore)
+                                    doc.CustomFields[doc.CustomFields.Count - 1].FieldID = field.FieldID;
                             }
                         }
                     }
@@ -2417,7 +2422,7 @@ namespace SelraNia.Distribution.Service.WebDAV
 
                     if (seperatorFields.Count > 0)
                     {
-                        body = body.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&amp;", "&");
+                        seperatorDivs.ForEach(d => body = body.Replace(WebUtility.HtmlEncode(d), d));
                         body = body.Replace("\">ABSeperator", ";display: none;\">ABSeperator");
                     }
                     if (hiddenFieldsDueInRules.Count > 0)
@@ -2547,7 +2552,8 @@ namespace SelraNia.Distribution.Service.WebDAV
         {
             if (args.EventType == DistributionEventTypeEnum.Delete)
             {
-                message.To.Add(principal.PrettyEmailAddress);
+                if (!message.To.Contains(principal.PrettyEmailAddress))
+                    message.To.Add(principal.PrettyEmailAddress);
             }
             else
             {

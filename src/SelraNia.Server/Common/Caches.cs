@@ -156,17 +156,21 @@ namespace SelraNia.Common.Entities
         }
     }
 
-    /// <summary>An in-memory cache whose items expire after the given minutes.</summary>
+    /// <summary>An in-memory cache whose items expire after the given minutes (counted from the last read when sliding).</summary>
     public static class EntityBaseCache<T> where T : class
     {
-        private static readonly Dictionary<string, Tuple<T, DateTime>> items = new Dictionary<string, Tuple<T, DateTime>>();
+        private static readonly Dictionary<string, Tuple<T, DateTime, int>> items = new Dictionary<string, Tuple<T, DateTime, int>>();
 
         public static T GetItem(string key)
         {
             lock (items)
             {
-                Tuple<T, DateTime> item;
-                if (items.TryGetValue(key, out item) && item.Item2 > DateTime.Now) return item.Item1;
+                Tuple<T, DateTime, int> item;
+                if (items.TryGetValue(key, out item) && item.Item2 > DateTime.Now)
+                {
+                    if (item.Item3 > 0) items[key] = Tuple.Create(item.Item1, DateTime.Now.AddMinutes(item.Item3), item.Item3);
+                    return item.Item1;
+                }
                 items.Remove(key);
                 return null;
             }
@@ -176,7 +180,7 @@ namespace SelraNia.Common.Entities
         {
             lock (items)
             {
-                items[key] = Tuple.Create(item, DateTime.Now.AddMinutes(minutes));
+                items[key] = Tuple.Create(item, DateTime.Now.AddMinutes(minutes), sliding ? minutes : 0);
             }
         }
     }

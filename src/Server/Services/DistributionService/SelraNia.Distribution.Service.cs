@@ -369,6 +369,7 @@ namespace SelraNia.Distribution.Service
             if (string.IsNullOrEmpty(distStr))
             {
                 WriteLogEntry("No distributors entered for Distributors in App.config.", DistributionLogLevel.Fatal);
+                distributors = new IDistributor[0];
                 return;
             }
             string[] distributorsInfo = distStr.Split(new char[] { ',' });
@@ -388,6 +389,7 @@ namespace SelraNia.Distribution.Service
                 distributors[i].Initialize(this);
                 WriteLogEntry(string.Format("Loaded \"{0}\".", distributors[i]), DistributionLogLevel.Debug);
             }
+            distributors = Array.FindAll(distributors, d => d != null);
         }
 
         private void LoadNotificationPlugins(string pathList)
@@ -457,12 +459,15 @@ namespace SelraNia.Distribution.Service
         {
             DistributionEventArgs ie = null;
             WriteLogEntry("Checking distribution queue.", DistributionLogLevel.Debug);
-            if (IsQueueHandled)
+            lock (objLock)
             {
-                return;
+                if (IsQueueHandled)
+                {
+                    return;
+                }
+                handlesCount++;
+                IsQueueHandled = true;
             }
-            handlesCount++;
-            IsQueueHandled = true;
             int entryID = 0;
             int retries = 0;
             try
