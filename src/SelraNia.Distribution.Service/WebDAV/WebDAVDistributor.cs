@@ -78,7 +78,7 @@ namespace SelraNia.Distribution.Service.WebDAV
             //SMTP Settings
             useSmtp = ConfigReader.GetValue("UseSmtp", false);
             smtpHost = ConfigReader.GetValue("SmtpHost", "0.0.0.0");
-            smtpPort = (int)ConfigReader.GetValue("SmtpPort", 25);
+            smtpPort = ConfigReader.GetValue("SmtpPort", 25);
             smtpEnableSsl = ConfigReader.GetValue("SmtpEnableSsl", false);
             smtpUseDefaultCredentials = ConfigReader.GetValue("SmtpUseDefaultCredentials", false);
             smtpClientUsername = ConfigReader.GetValue("SmtpClientUsername");
@@ -105,7 +105,7 @@ namespace SelraNia.Distribution.Service.WebDAV
                 }
             }
 
-            smtpSubjectLimit = (int) ConfigReader.GetValue("SmtpSubjectLimit", -1);
+            smtpSubjectLimit = ConfigReader.GetValue("SmtpSubjectLimit", -1);
 
             //Exchange settings
             exchangeProtocol = ConfigReader.GetValue("wdeExchangeProtocol", string.Empty).ToLower();
@@ -374,8 +374,8 @@ namespace SelraNia.Distribution.Service.WebDAV
 
                     if (isNotificationAllowed)
                     {
-                        Principal delegatePrincipal = PrincipalCache.GetPrincipal(cDocDS.PrimaryDoc.ModifiedBy);
-                        WdeMessage message = CreateMessage(args, delegatePrincipal, delegateUser, cDocDS);
+                        Principal modifiedBy = PrincipalCache.GetPrincipal(cDocDS.PrimaryDoc.ModifiedBy);
+                        WdeMessage message = CreateMessage(args, modifiedBy, delegateUser, cDocDS);
                         string format = useCustomNotificationSubjectFormat ? GetCustomNotificationFormat(doc, args.PreviousStatus) : notificationSubjectFormat;
                         WdeEmail email = this.CreateEmail(delegateUser, cDocDS, message, format, from.EntityID, args.EventType);
 
@@ -389,16 +389,16 @@ namespace SelraNia.Distribution.Service.WebDAV
 
                         email.Subject = AddMailPrefixSuffix(cDocDS, email.Subject);
 
-                        bool canceldueToDk = (cDocDS != null) ? cDocDS.IsDraft : false;
-                        if (canceldueToDk)
+                        bool isDraft = (cDocDS != null) ? cDocDS.IsDraft : false;
+                        if (isDraft)
                         {
                             Log.DistributionLog.Error("Canceled notification due to draft status 1 !");
                         }
                         else
                         {
                             string eventType = (args.EventType == DistributionEventTypeEnum.Create || args.EventType == DistributionEventTypeEnum.Update) ? "UPDATE" : args.EventType.ToString();
-                            DistributionEventArgs doppstatus = EntityBaseCache<DistributionEventArgs>.GetItem(args.EntityID + "_" + args.PrincipalID + "_" + delegateUser.EntityID + "_" + eventType);
-                            if (doppstatus == null)
+                            DistributionEventArgs duplicateArgs = EntityBaseCache<DistributionEventArgs>.GetItem(args.EntityID + "_" + args.PrincipalID + "_" + delegateUser.EntityID + "_" + eventType);
+                            if (duplicateArgs == null)
                             {
                                 sendMailWithAditionalData(email, doc, null, from, args.EventType);
                                 EntityBaseCache<DistributionEventArgs>.SaveItem(args.EntityID + "_" + args.PrincipalID + "_" + delegateUser.EntityID + "_" + eventType, args, 3, false);
@@ -441,13 +441,13 @@ namespace SelraNia.Distribution.Service.WebDAV
             }
 
 
-            foreach (Principal httwecp in principals)
+            foreach (Principal recipient in principals)
             {
                 if (distributeToDelegates && principalID == args.PrincipalID)
                 {
                     service.WriteLogEntry(string.Format("Distributing document {0} of type {1} to delegates of user {2}", args.EntityID, args.EventType, args.PrincipalID), DistributionLogLevel.Debug);
 
-                    foreach (Principal delegateUser in httwecp.Delegates)
+                    foreach (Principal delegateUser in recipient.Delegates)
                     {
                         if (!delegateUsersAllreadyProccesed.Contains(delegateUser.EntityID))
                         {
@@ -457,29 +457,29 @@ namespace SelraNia.Distribution.Service.WebDAV
                     }
                 }
 
-                SetThreadSession(args.PrincipalID, httwecp);
+                SetThreadSession(args.PrincipalID, recipient);
 
                 bool forceNotify;
-                if (!this.CanDistribute(args, httwecp, principalID, ref cDocDS, out forceNotify))
+                if (!this.CanDistribute(args, recipient, principalID, ref cDocDS, out forceNotify))
                 {
                     service.WriteLogEntry(string.Format("Can't distribute document {0} to user {1}", args.EntityID, principalID), DistributionLogLevel.Debug);
                     continue;
                 }
 
-                WdeMessage message = CreateMessage(args, from, httwecp, cDocDS);
+                WdeMessage message = CreateMessage(args, from, recipient, cDocDS);
                 service.WriteLogEntry(string.Format("message created for document {0} from user {1} to user {2}", args.EntityID, from.PrettyEmailAddress, principalID), DistributionLogLevel.Debug);
                 bool retVal = false;
 
-                if (IsExchangeUser(httwecp))
+                if (IsExchangeUser(recipient))
                 {
                     if (useSmtp)
                     {
-                        service.WriteLogEntry(string.Format("user {0} is exchange user, using smtp", httwecp.EntityID), DistributionLogLevel.Debug);
+                        service.WriteLogEntry(string.Format("user {0} is exchange user, using smtp", recipient.EntityID), DistributionLogLevel.Debug);
                         retVal = true;
                     }
                     else
                     {
-                        service.WriteLogEntry(string.Format("user {0} is exchange user, not using smtp", httwecp.EntityID), DistributionLogLevel.Debug);
+                        service.WriteLogEntry(string.Format("user {0} is exchange user, not using smtp", recipient.EntityID), DistributionLogLevel.Debug);
 
                         if (args.EventType != DistributionEventTypeEnum.Delete && document.CustomTemplateID != 0)
                         {
@@ -517,12 +517,12 @@ namespace SelraNia.Distribution.Service.WebDAV
                         {
                             if (thinClient || cDocDS.IsServerThinClient(ThinClientServer))
                             {
-                                service.WriteLogEntry(string.Format("thin client is on, removing item details"), DistributionLogLevel.Debug);
+                                service.WriteLogEntry("thin client is on, removing item details", DistributionLogLevel.Debug);
                                 abXml = NO_DATASET;
                             }
                             else
                             {
-                                service.WriteLogEntry(string.Format("thin client is off, adding item details"), DistributionLogLevel.Debug);
+                                service.WriteLogEntry("thin client is off, adding item details", DistributionLogLevel.Debug);
                                 this.MakeXmlSafe(cDocDS);
                                 abXml = cDocDS.GetXml();
                                 
@@ -532,31 +532,31 @@ namespace SelraNia.Distribution.Service.WebDAV
                                 }
                             }
 
-                            this.SetMessageFields(message, cDocDS.PrimaryDoc, httwecp);
+                            this.SetMessageFields(message, cDocDS.PrimaryDoc, recipient);
                         }
 
                         message.AddField("ABXML", abXml);
-                        this.SetMessageFormsBasedAuth(message, httwecp);
+                        this.SetMessageFormsBasedAuth(message, recipient);
 
                         message.Subject = AddMailPrefixSuffix(cDocDS, message.Subject);
-                        bool canceldueToDk = (cDocDS != null) ? cDocDS.IsDraft : false;
-                        if (canceldueToDk)
+                        bool isDraft = (cDocDS != null) ? cDocDS.IsDraft : false;
+                        if (isDraft)
                         {
                             Log.DistributionLog.Error("Canceled notification due to draft status 2 !");
                         }
                         else
                         {
                             string eventType = (args.EventType == DistributionEventTypeEnum.Create || args.EventType == DistributionEventTypeEnum.Update) ? "UPDATE" : args.EventType.ToString();
-                            DistributionEventArgs doppstatus = EntityBaseCache<DistributionEventArgs>.GetItem(args.EntityID + "_" + args.PrincipalID + "_" + httwecp.EntityID + "_" + eventType);
-                            if (doppstatus == null)
+                            DistributionEventArgs duplicateArgs = EntityBaseCache<DistributionEventArgs>.GetItem(args.EntityID + "_" + args.PrincipalID + "_" + recipient.EntityID + "_" + eventType);
+                            if (duplicateArgs == null)
                             {
                                 retVal = ProceedWebDAVObject(message, true);
-                                service.WriteLogEntry(string.Format("Sending message to user {0} returned {1}", httwecp.EntityID, retVal), DistributionLogLevel.Debug);
-                                EntityBaseCache<DistributionEventArgs>.SaveItem(args.EntityID + "_" + args.PrincipalID + "_" + httwecp.EntityID + "_" + eventType, args, 3, false);
+                                service.WriteLogEntry(string.Format("Sending message to user {0} returned {1}", recipient.EntityID, retVal), DistributionLogLevel.Debug);
+                                EntityBaseCache<DistributionEventArgs>.SaveItem(args.EntityID + "_" + args.PrincipalID + "_" + recipient.EntityID + "_" + eventType, args, 3, false);
                             }
                             else
                             {
-                                SelraNia.Common.Logging.Log.GetLog().Info("Notification " + args.EntityID + "_" + args.PrincipalID + "_" + httwecp.EntityID + "_" + eventType + " canceled due to suspicion of duplication");
+                                SelraNia.Common.Logging.Log.GetLog().Info("Notification " + args.EntityID + "_" + args.PrincipalID + "_" + recipient.EntityID + "_" + eventType + " canceled due to suspicion of duplication");
                                 retVal = true;
                             }
                         }
@@ -564,18 +564,18 @@ namespace SelraNia.Distribution.Service.WebDAV
                 }
                 else if (document.DocType == DocTypeEnum.Decision && document.UserStatus(document.CreatedBy) == SelraNia.Common.Types.StatusEnum.UserEnded && document.FolderID(document.CreatedBy) == (long)SpecialFoldersEnum.Inbox)
                 {
-                    service.WriteLogEntry(string.Format("user {0} is not an exchange user and item is decision", httwecp.EntityID), DistributionLogLevel.Debug);
+                    service.WriteLogEntry(string.Format("user {0} is not an exchange user and item is decision", recipient.EntityID), DistributionLogLevel.Debug);
                     retVal = true;
                 }
                 else
                 {
-                    service.WriteLogEntry(string.Format("user {0} is not an exchange user ", httwecp.EntityID), DistributionLogLevel.Debug);
+                    service.WriteLogEntry(string.Format("user {0} is not an exchange user ", recipient.EntityID), DistributionLogLevel.Debug);
 
                     bool isNotificationAllowed = document.MailOptionKey != SendMailEnum.None && IsNotificationAllowed(args, NotificationType.Event, false);
 
                     if (isNotificationAllowed)
                     {
-                        service.WriteLogEntry(string.Format("user {0} is not an exchange user - sending email notification for doc {1}", httwecp.EntityID, args.EntityID), DistributionLogLevel.Debug);
+                        service.WriteLogEntry(string.Format("user {0} is not an exchange user - sending email notification for doc {1}", recipient.EntityID, args.EntityID), DistributionLogLevel.Debug);
                         PrincipalItem principal_PB = DashboardModal.Modal.GetPrincipal(principalID, false, false);
                         bool addExtrenalLinksToEmail = ExternalReplyEmailExists && 
                             (LicenseLogic.IsAddinOK(LicenseSettingsEnum.ExternalReplyBasic.ToString().ToLower(), principal_PB.SubDomainID) ||
@@ -601,11 +601,11 @@ namespace SelraNia.Distribution.Service.WebDAV
                                     email.ReplyTo = externalReplyEmail;
                                 }
 
-                                email.Body = string.Format("<!--{0}-->\r\n", new GatewaySession(httwecp.EntityID, document.EntityID)) + email.Body;
+                                email.Body = string.Format("<!--{0}-->\r\n", new GatewaySession(recipient.EntityID, document.EntityID)) + email.Body;
                             }
                         }
                         email.To.Clear();
-                        email.To.Add(httwecp.PrettyEmailAddress);
+                        email.To.Add(recipient.PrettyEmailAddress);
                         email.CC.Clear();
 
                         email.Charset = emailEncoding;
@@ -614,7 +614,7 @@ namespace SelraNia.Distribution.Service.WebDAV
                         {
                             if (IsDocRepliable(document) && !string.IsNullOrEmpty(externalSubjectFormat))
                             {
-                                GatewaySession session = new GatewaySession(httwecp.EntityID, document.EntityID);
+                                GatewaySession session = new GatewaySession(recipient.EntityID, document.EntityID);
                                 email.Subject = externalSubjectFormat.Replace("[subject]", document.Subject);
                                 email.Subject = email.Subject.Replace("[session]", session.ToString());
                             }
@@ -630,7 +630,7 @@ namespace SelraNia.Distribution.Service.WebDAV
 
                             if (template == null || !template.IsCorrespondence)
                             {
-                                string emailHeader = this.GetEmailHeader(httwecp, cDocDS.PrimaryDoc, args.EventType);
+                                string emailHeader = this.GetEmailHeader(recipient, cDocDS.PrimaryDoc, args.EventType);
 
                                 if (!string.IsNullOrEmpty(emailHeader))
                                 {
@@ -693,21 +693,21 @@ namespace SelraNia.Distribution.Service.WebDAV
                         }
 
                         string eventType = (args.EventType == DistributionEventTypeEnum.Create || args.EventType == DistributionEventTypeEnum.Update) ? "UPDATE" : args.EventType.ToString();
-                        DistributionEventArgs doppstatus = EntityBaseCache<DistributionEventArgs>.GetItem(args.EntityID + "_" + args.PrincipalID + "_" + httwecp.EntityID + "_" + eventType);
-                        if (doppstatus == null)
+                        DistributionEventArgs duplicateArgs = EntityBaseCache<DistributionEventArgs>.GetItem(args.EntityID + "_" + args.PrincipalID + "_" + recipient.EntityID + "_" + eventType);
+                        if (duplicateArgs == null)
                         {
-                            retVal = sendMailWithAditionalData(email, document, cDocDS, httwecp, args.EventType);
-                            EntityBaseCache<DistributionEventArgs>.SaveItem(args.EntityID + "_" + args.PrincipalID + "_" + httwecp.EntityID + "_" + eventType, args, 3, false);
+                            retVal = sendMailWithAditionalData(email, document, cDocDS, recipient, args.EventType);
+                            EntityBaseCache<DistributionEventArgs>.SaveItem(args.EntityID + "_" + args.PrincipalID + "_" + recipient.EntityID + "_" + eventType, args, 3, false);
                         }
                         else
                         {
-                            SelraNia.Common.Logging.Log.GetLog().Info("Notification " + args.EntityID + "_" + args.PrincipalID + "_" + httwecp.EntityID + "_" + eventType + " canceled due to suspicion of duplication");
+                            SelraNia.Common.Logging.Log.GetLog().Info("Notification " + args.EntityID + "_" + args.PrincipalID + "_" + recipient.EntityID + "_" + eventType + " canceled due to suspicion of duplication");
                             retVal = true;
                         }
                     }
                     else
                     {
-                        service.WriteLogEntry(string.Format("user {0} is not an exchange user and email notification is not allowed {1}", httwecp.EntityID, document.MailOptionKey != SendMailEnum.None), DistributionLogLevel.Debug);
+                        service.WriteLogEntry(string.Format("user {0} is not an exchange user and email notification is not allowed {1}", recipient.EntityID, document.MailOptionKey != SendMailEnum.None), DistributionLogLevel.Debug);
                         retVal = true;
                     }
                 }
@@ -722,23 +722,23 @@ namespace SelraNia.Distribution.Service.WebDAV
 
                     if (notifyStatus)
                     {
-                        if (notifiedUsers.Contains(httwecp.EntityID))
+                        if (notifiedUsers.Contains(recipient.EntityID))
                         {
-                            service.WriteLogEntry(string.Format("An attempt to send duplicate notification: item #{0}, user #{1}.", args.EntityID, httwecp.EntityID), DistributionLogLevel.Warn);
+                            service.WriteLogEntry(string.Format("An attempt to send duplicate notification: item #{0}, user #{1}.", args.EntityID, recipient.EntityID), DistributionLogLevel.Warn);
                             notifyStatus = false;
                         }
                         else
                         {
-                            notifiedUsers.Add(httwecp.EntityID);
+                            notifiedUsers.Add(recipient.EntityID);
                         }
                     }
                 }
                 
                 if (notifyStatus)
                 {
-                    service.WriteLogEntry(string.Format("Sending status notification for doc {0} and user {1}", args.EntityID, httwecp.EntityID), DistributionLogLevel.Debug);
+                    service.WriteLogEntry(string.Format("Sending status notification for doc {0} and user {1}", args.EntityID, recipient.EntityID), DistributionLogLevel.Debug);
                     string subject = useCustomNotificationSubjectFormat ? GetCustomNotificationFormat(document, args.PreviousStatus) : notificationSubjectFormat;
-                    WdeEmail email = CreateEmail(httwecp, cDocDS, message, subject, args.EventType);
+                    WdeEmail email = CreateEmail(recipient, cDocDS, message, subject, args.EventType);
 
                     try
                     {
@@ -751,7 +751,7 @@ namespace SelraNia.Distribution.Service.WebDAV
                         }
 
                         service.WriteLogEntry(string.Format("Check embedded attachments allowed in document #{0}.", document.EntityID), DistributionLogLevel.Debug);
-                        service.WriteLogEntry("DEBUG PARMAS: attachDocumentToNotification: " + attachDocumentToNotification.ToString() + ", principalID: " + httwecp.EntityID + ", PrincipalType: " + httwecp.PrincipalType.ToString() + ", UserType: " + (httwecp.PrincipalType == PrincipalTypeEnum.User ? ((User)httwecp).UserType.ToString() : "GROUP") + ", DocType: " + document.DocType.ToString(), DistributionLogLevel.Debug);
+                        service.WriteLogEntry("DEBUG PARMAS: attachDocumentToNotification: " + attachDocumentToNotification.ToString() + ", principalID: " + recipient.EntityID + ", PrincipalType: " + recipient.PrincipalType.ToString() + ", UserType: " + (recipient.PrincipalType == PrincipalTypeEnum.User ? ((User)recipient).UserType.ToString() : "GROUP") + ", DocType: " + document.DocType.ToString(), DistributionLogLevel.Debug);
                         if ((distributeAttachmentsExchangeUsers || isCorrespondence) && !thinClient && !cDocDS.IsServerThinClient(ThinClientServer))
                         {
                             service.WriteLogEntry(string.Format("Adding embedded attachments to document #{0}.", document.EntityID), DistributionLogLevel.Debug);
@@ -789,8 +789,8 @@ namespace SelraNia.Distribution.Service.WebDAV
                                 }
                             }
                         }
-                        else if (attachDocumentToNotification && httwecp.PrincipalType == PrincipalTypeEnum.User &&
-                        ((User)httwecp).UserType == UserTypesEnum.ExchangeUser &&
+                        else if (attachDocumentToNotification && recipient.PrincipalType == PrincipalTypeEnum.User &&
+                        ((User)recipient).UserType == UserTypesEnum.ExchangeUser &&
                         document.DocType == DocTypeEnum.Meeting)
                         {
                             service.WriteLogEntry("Adding all attachments to document #" + document.EntityID, DistributionLogLevel.Debug);
@@ -809,15 +809,15 @@ namespace SelraNia.Distribution.Service.WebDAV
                     }
 
                     string eventType = (args.EventType == DistributionEventTypeEnum.Create || args.EventType == DistributionEventTypeEnum.Update) ? "UPDATE" : args.EventType.ToString();
-                    DistributionEventArgs doppstatus = EntityBaseCache<DistributionEventArgs>.GetItem(args.EntityID + "_" + args.PrincipalID + "_" + httwecp.EntityID + "_" + eventType);
-                    if (doppstatus == null)
+                    DistributionEventArgs duplicateArgs = EntityBaseCache<DistributionEventArgs>.GetItem(args.EntityID + "_" + args.PrincipalID + "_" + recipient.EntityID + "_" + eventType);
+                    if (duplicateArgs == null)
                     {
-                        sendMailWithAditionalData(email, document, cDocDS, httwecp, args.EventType);
-                        EntityBaseCache<DistributionEventArgs>.SaveItem(args.EntityID + "_" + args.PrincipalID + "_" + httwecp.EntityID + "_" + eventType, args, 3, false);
+                        sendMailWithAditionalData(email, document, cDocDS, recipient, args.EventType);
+                        EntityBaseCache<DistributionEventArgs>.SaveItem(args.EntityID + "_" + args.PrincipalID + "_" + recipient.EntityID + "_" + eventType, args, 3, false);
                     }
                     else
                     {
-                        SelraNia.Common.Logging.Log.GetLog().Info("Notification " + args.EntityID + "_" + args.PrincipalID + "_" + httwecp.EntityID + "_" + eventType + " canceled due to suspicion of duplication");
+                        SelraNia.Common.Logging.Log.GetLog().Info("Notification " + args.EntityID + "_" + args.PrincipalID + "_" + recipient.EntityID + "_" + eventType + " canceled due to suspicion of duplication");
                     }
                 }
 
@@ -919,8 +919,8 @@ namespace SelraNia.Distribution.Service.WebDAV
 
             email.Subject = AddMailPrefixSuffix(cDocDS, email.Subject);
 
-            bool canceldueToDk = (cDocDS != null) ? cDocDS.IsDraft : false;
-            if (!canceldueToDk)
+            bool isDraft = (cDocDS != null) ? cDocDS.IsDraft : false;
+            if (!isDraft)
             {
                 Log.GetLog().Debug(log);
                 return ProceedWebDAVObject(email, true);
@@ -971,20 +971,20 @@ namespace SelraNia.Distribution.Service.WebDAV
                 {
                     Log.GetLog().Debug("Checking DisableSubItemsNotifications flag in template for meeting " + doc.CustomTemplateID);
                     PrincipalInfo.IsApplicationAdministrator = true;
-                    FullTemplate cfs = TemplateModal.Modal.GetCachedTemplate(doc.From, doc.CustomTemplateID, false);
+                    FullTemplate fullTemplate = TemplateModal.Modal.GetCachedTemplate(doc.From, doc.CustomTemplateID, false);
                     Log.GetLog().Debug("Getting template " + doc.CustomTemplateID);
-                    if (cfs != null)
+                    if (fullTemplate != null)
                     {
-                        Log.GetLog().Debug("DisableSubItemsNotifications: " + cfs.DisableSubItemsNotifications);
-                        if (cfs.DisableSubItemsNotifications)
+                        Log.GetLog().Debug("DisableSubItemsNotifications: " + fullTemplate.DisableSubItemsNotifications);
+                        if (fullTemplate.DisableSubItemsNotifications)
                         {
                             foreach (long subItemID in doc.ChildDocIDs)
                             {
                                 Log.GetLog().Debug("Getting Sub item: " + subItemID);
-                                Doc sbid = DocCache.GetDoc(subItemID);
-                                for (int i = 0; i < sbid.Recipients.Length; i++)
+                                Doc subItem = DocCache.GetDoc(subItemID);
+                                for (int i = 0; i < subItem.Recipients.Length; i++)
                                 {
-                                    if (sbid.Recipients[i] == principalID && args.PrincipalID == principalID)
+                                    if (subItem.Recipients[i] == principalID && args.PrincipalID == principalID)
                                     {
                                         forceNotify = true;
                                         Log.GetLog().Debug("Force distribute doc " + doc.EntityID + ", user is a recipient of a sub item");
@@ -992,9 +992,9 @@ namespace SelraNia.Distribution.Service.WebDAV
                                     }
                                 }
 
-                                for (int i = 0; i < sbid.Viewers.Length; i++)
+                                for (int i = 0; i < subItem.Viewers.Length; i++)
                                 {
-                                    if (sbid.Viewers[i] == principalID && args.PrincipalID == principalID)
+                                    if (subItem.Viewers[i] == principalID && args.PrincipalID == principalID)
                                     {
                                         forceNotify = true;
                                         Log.GetLog().Debug("Force distribute doc " + doc.EntityID + ", user is a viewer of a sub item");
@@ -1070,36 +1070,36 @@ namespace SelraNia.Distribution.Service.WebDAV
                                         for (int i = 0; i < pids.IDS.Count; i++)
                                         {
                                             Log.GetLog().Debug("Getting parent doc: " + pids.IDS[i].EntityID);
-                                            Doc sbid = DocCache.GetDoc(pids.IDS[i].EntityID);
-                                            if (sbid.CustomTemplateID > 0)
+                                            Doc parentDoc = DocCache.GetDoc(pids.IDS[i].EntityID);
+                                            if (parentDoc.CustomTemplateID > 0)
                                             {
-                                                Log.GetLog().Debug("parent doc template id: " + sbid.CustomTemplateID);
+                                                Log.GetLog().Debug("parent doc template id: " + parentDoc.CustomTemplateID);
                                                 PrincipalInfo.IsApplicationAdministrator = true;
-                                                Log.GetLog().Debug("Getting template " + sbid.CustomTemplateID);
-                                                FullTemplate cfs = TemplateModal.Modal.GetCachedTemplate(sbid.From, sbid.CustomTemplateID, false);
-                                                if (cfs != null)
+                                                Log.GetLog().Debug("Getting template " + parentDoc.CustomTemplateID);
+                                                FullTemplate fullTemplate = TemplateModal.Modal.GetCachedTemplate(parentDoc.From, parentDoc.CustomTemplateID, false);
+                                                if (fullTemplate != null)
                                                 {
-                                                    Log.GetLog().Debug("template DisableSubItemsNotifications: " + cfs.DisableSubItemsNotifications);
-                                                    if (cfs.DisableSubItemsNotifications)
+                                                    Log.GetLog().Debug("template DisableSubItemsNotifications: " + fullTemplate.DisableSubItemsNotifications);
+                                                    if (fullTemplate.DisableSubItemsNotifications)
                                                     {
-                                                        if (sbid.From == principalID)
+                                                        if (parentDoc.From == principalID)
                                                         {
                                                             Log.GetLog().Debug("Cannot distribute doc " + doc.EntityID + " user is the initiator of the parent doc");
                                                             return false;
                                                         }
 
-                                                        for (int i2 = 0; i2 < sbid.Recipients.Length; i2++)
+                                                        for (int i2 = 0; i2 < parentDoc.Recipients.Length; i2++)
                                                         {
-                                                            if (sbid.Recipients[i2] == principalID)
+                                                            if (parentDoc.Recipients[i2] == principalID)
                                                             {
                                                                 Log.GetLog().Debug("Cannot distribute doc " + doc.EntityID + " user is a recipient in the parent doc");
                                                                 return false;
                                                             }
                                                         }
 
-                                                        for (int i2 = 0; i2 < sbid.Viewers.Length; i2++)
+                                                        for (int i2 = 0; i2 < parentDoc.Viewers.Length; i2++)
                                                         {
-                                                            if (sbid.Viewers[i2] == principalID)
+                                                            if (parentDoc.Viewers[i2] == principalID)
                                                             {
                                                                 Log.GetLog().Debug("Cannot distribute doc " + doc.EntityID + " user is a viewer in the parent doc");
                                                                 return false;
@@ -1132,36 +1132,36 @@ namespace SelraNia.Distribution.Service.WebDAV
                     for (int i = 0; i < doc.ParentDocIDs.Length; i++)
                     {
                         Log.GetLog().Debug("Getting parent doc: " + doc.ParentDocIDs[i]);
-                        Doc sbid = DocCache.GetDoc(doc.ParentDocIDs[i]);
-                        if (sbid.CustomTemplateID > 0)
+                        Doc parentDoc = DocCache.GetDoc(doc.ParentDocIDs[i]);
+                        if (parentDoc.CustomTemplateID > 0)
                         {
-                            Log.GetLog().Debug("parent doc template id: " + sbid.CustomTemplateID);
+                            Log.GetLog().Debug("parent doc template id: " + parentDoc.CustomTemplateID);
                             PrincipalInfo.IsApplicationAdministrator = true;
-                            Log.GetLog().Debug("Getting template " + sbid.CustomTemplateID);
-                            FullTemplate cfs = TemplateModal.Modal.GetCachedTemplate(sbid.From, sbid.CustomTemplateID, false);
-                            if (cfs != null)
+                            Log.GetLog().Debug("Getting template " + parentDoc.CustomTemplateID);
+                            FullTemplate fullTemplate = TemplateModal.Modal.GetCachedTemplate(parentDoc.From, parentDoc.CustomTemplateID, false);
+                            if (fullTemplate != null)
                             {
-                                Log.GetLog().Debug("template DisableSubItemsNotifications: " + cfs.DisableSubItemsNotifications);
-                                if (cfs.DisableSubItemsNotifications)
+                                Log.GetLog().Debug("template DisableSubItemsNotifications: " + fullTemplate.DisableSubItemsNotifications);
+                                if (fullTemplate.DisableSubItemsNotifications)
                                 {
-                                    if (sbid.From == principalID)
+                                    if (parentDoc.From == principalID)
                                     {
                                         Log.GetLog().Debug("Cannot distribute doc " + doc.EntityID + " user is the initiator of the parent doc");
                                         return false;
                                     }
 
-                                    for (int i2 = 0; i2 < sbid.Recipients.Length; i2++)
+                                    for (int i2 = 0; i2 < parentDoc.Recipients.Length; i2++)
                                     {
-                                        if (sbid.Recipients[i2] == principalID)
+                                        if (parentDoc.Recipients[i2] == principalID)
                                         {
                                             Log.GetLog().Debug("Cannot distribute doc " + doc.EntityID + " user is a recipient in the parent doc");
                                             return false;
                                         }
                                     }
 
-                                    for (int i2 = 0; i2 < sbid.Viewers.Length; i2++)
+                                    for (int i2 = 0; i2 < parentDoc.Viewers.Length; i2++)
                                     {
-                                        if (sbid.Viewers[i2] == principalID)
+                                        if (parentDoc.Viewers[i2] == principalID)
                                         {
                                             Log.GetLog().Debug("Cannot distribute doc " + doc.EntityID + " user is a viewer in the parent doc");
                                             return false;
@@ -1331,21 +1331,21 @@ namespace SelraNia.Distribution.Service.WebDAV
             FieldLookupRelation[] rel = null;
             List<Principal> principals = GetAllPrincipals(template, args);
 
-            foreach (Principal httwecp in principals)
+            foreach (Principal recipient in principals)
             {
-                if (httwecp.EntityID != args.PrincipalID)
+                if (recipient.EntityID != args.PrincipalID)
                 {
-                    SetThreadSession(httwecp);
+                    SetThreadSession(recipient);
 
-                    bool isExchangeUser = args.EventType == DistributionEventTypeEnum.Delete || !httwecp.WorkOffline;
-                    ABMailType type = GetABMailType(isExchangeUser, DocTypeEnum.Undefined);
+                    bool isMarkedForDelete = args.EventType == DistributionEventTypeEnum.Delete || !recipient.WorkOffline;
+                    ABMailType type = GetABMailType(isMarkedForDelete, DocTypeEnum.Undefined);
 
                     dsTemplate = SelraNia.Server.Data.DataUtil.GetClientTemplateDataSet(
                         Entity.CreateList<Template>(template), ref rel);
 
                     if (dsTemplate == null || dsTemplate.Length == 0 || dsTemplate[0].Template == null || dsTemplate[0].Template.Count == 0)
                     {
-                        service.WriteLogEntry(string.Format(EVENT_DISTRIBUTION_ERROR, EVENT_DISTRIBUTION_TEMPLATE, args.EntityID, httwecp.EntityID), DistributionLogLevel.Warn);
+                        service.WriteLogEntry(string.Format(EVENT_DISTRIBUTION_ERROR, EVENT_DISTRIBUTION_TEMPLATE, args.EntityID, recipient.EntityID), DistributionLogLevel.Warn);
                         continue;
                     }
 
@@ -1356,11 +1356,11 @@ namespace SelraNia.Distribution.Service.WebDAV
                         continue;
                     }
 
-                    WdeMessage message = new WdeMessage(GetMessageAddress(httwecp));
+                    WdeMessage message = new WdeMessage(GetMessageAddress(recipient));
                     message.From = from.PrettyEmailAddress;
-                    message.To.Add(httwecp.PrettyEmailAddress);
+                    message.To.Add(recipient.PrettyEmailAddress);
                                         
-                    if (isExchangeUser)
+                    if (isMarkedForDelete)
                     {
                         message.IsRead = true;
                         message.Subject = DELETED_OBJECT_SUBJECT;
@@ -1370,9 +1370,9 @@ namespace SelraNia.Distribution.Service.WebDAV
                         message.Subject = dsTemplate[0].Template[0].Name;
                     }
 
-                    bool retVal2 = false;
+                    bool sent = false;
 
-                    if (IsExchangeUser(httwecp))
+                    if (IsExchangeUser(recipient))
                     {
                         message.AddField("ABMID", (double)args.EntityID);
                         message.AddField("ABTYPE", (double)type);
@@ -1380,7 +1380,7 @@ namespace SelraNia.Distribution.Service.WebDAV
                         message.AddField("IsFavorite", isFavorite);
 
                         string abXml = EMPTY_ABXML_STRING;
-                        if (!isExchangeUser)
+                        if (!isMarkedForDelete)
                         {
                             foreach (CTemplateDataset.FieldsRow field in dsTemplate[0].Fields.Rows)
                             {
@@ -1390,11 +1390,11 @@ namespace SelraNia.Distribution.Service.WebDAV
                             abXml = dsTemplate[0].GetXml();
                         }
                         message.AddField("ABXML", abXml);
-                        this.SetMessageFormsBasedAuth(message, httwecp);
-                        retVal2 = ProceedWebDAVObject(message);
+                        this.SetMessageFormsBasedAuth(message, recipient);
+                        sent = ProceedWebDAVObject(message);
                     }
 
-                    if (retVal2)
+                    if (sent)
                     {
                         ++retVal;
                     }
@@ -1551,8 +1551,8 @@ namespace SelraNia.Distribution.Service.WebDAV
                         if (field.FieldID == args.CustomFieldToSend)
                         {
                             string[] prins = field.StringValue.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                            long[] l = Array.ConvertAll<string, long>(prins, new Converter<string, long>(long.Parse));
-                            recipients = SelraNia.Common.Entities.PrincipalCache.GetPrincipals(l);
+                            long[] principalIDs = Array.ConvertAll<string, long>(prins, new Converter<string, long>(long.Parse));
+                            recipients = SelraNia.Common.Entities.PrincipalCache.GetPrincipals(principalIDs);
                         }
                     }
                 }
@@ -1562,7 +1562,7 @@ namespace SelraNia.Distribution.Service.WebDAV
                 recipients = PrincipalCache.GetPrincipals(args.PrincipalsToSend);
             }
 
-            List<bool> bList = new List<bool>(recipients.Count);
+            List<bool> sendResults = new List<bool>(recipients.Count);
 
             foreach (Principal p in recipients)
             {
@@ -1572,10 +1572,9 @@ namespace SelraNia.Distribution.Service.WebDAV
                     continue;
                 }
 
-                bool Ret = SendReminderEmail(args.PrincipalID, document, p, sender);
-                bList.Add(Ret);
+                sendResults.Add(SendReminderEmail(args.PrincipalID, document, p, sender));
             }
-            result = bList.Contains(true);
+            result = sendResults.Contains(true);
 
             return result;
         }
@@ -1775,36 +1774,36 @@ namespace SelraNia.Distribution.Service.WebDAV
                     strSubject = strSubject.Replace("\r", "");
                     strSubject = strSubject.Replace("\n", "");
 
-                    int user__pos = strSubject.IndexOf(" (U");
-                    if (user__pos > 0)
+                    int sessionStart = strSubject.IndexOf(" (U");
+                    if (sessionStart > 0)
                     {
-                        int user__pos2 = strSubject.IndexOf("C", user__pos);
-                        user__pos += " (U".Length;
-                        if (user__pos2 >= user__pos)
+                        int sessionEnd = strSubject.IndexOf("C", sessionStart);
+                        sessionStart += " (U".Length;
+                        if (sessionEnd >= sessionStart)
                         {
-                            string length = strSubject.Substring(user__pos, user__pos2 - user__pos);
-                            string[] len = length.Split(new string[] { "I" }, StringSplitOptions.None);
-                            long doc__id, user__id;
-                            if (len.Length == 2 && long.TryParse(len[1], out doc__id) && long.TryParse(len[0], out user__id))
+                            string sessionIDs = strSubject.Substring(sessionStart, sessionEnd - sessionStart);
+                            string[] idParts = sessionIDs.Split(new string[] { "I" }, StringSplitOptions.None);
+                            long docID, userID;
+                            if (idParts.Length == 2 && long.TryParse(idParts[1], out docID) && long.TryParse(idParts[0], out userID))
                             {
-                                if (this.sendEmailDic.ContainsKey(doc__id) && this.sendEmailDic[doc__id].ContainsKey(user__id))
+                                if (this.sendEmailDic.ContainsKey(docID) && this.sendEmailDic[docID].ContainsKey(userID))
                                 {
-                                    if ((DateTime.Now - this.sendEmailDic[doc__id][user__id]).TotalMinutes <= 10)
+                                    if ((DateTime.Now - this.sendEmailDic[docID][userID]).TotalMinutes <= 10)
                                     {
-                                        this.sendEmailDic[doc__id][user__id] = DateTime.Now;
-                                        Log.GetLog().DebugFormat("EMail is not sent due duplication userID: {0} DocID: {1}", user__id, doc__id);
+                                        this.sendEmailDic[docID][userID] = DateTime.Now;
+                                        Log.GetLog().DebugFormat("EMail is not sent due duplication userID: {0} DocID: {1}", userID, docID);
                                         return true;
                                     }
                                     else
                                     {
-                                        this.sendEmailDic[doc__id][user__id] = DateTime.Now;
+                                        this.sendEmailDic[docID][userID] = DateTime.Now;
                                     }
                                 }
                                 else
                                 {
-                                    if (!this.sendEmailDic.ContainsKey(doc__id))
-                                        this.sendEmailDic.Add(doc__id, new Dictionary<long, DateTime>());
-                                    this.sendEmailDic[doc__id].Add(user__id, DateTime.Now);
+                                    if (!this.sendEmailDic.ContainsKey(docID))
+                                        this.sendEmailDic.Add(docID, new Dictionary<long, DateTime>());
+                                    this.sendEmailDic[docID].Add(userID, DateTime.Now);
                                 }
                             }
                         }
@@ -1965,34 +1964,34 @@ namespace SelraNia.Distribution.Service.WebDAV
             int idx = 0;
             string img = string.Empty;
             string body = message.Body;
-            string Flag1 = "<IMG";
-            List<LinkedResource> objAImage = new List<LinkedResource>();
+            string imgTagStart = "<IMG";
+            List<LinkedResource> inlineImages = new List<LinkedResource>();
             try
             {
                 if ( message.Body.Contains("data:image") )
                 {
-                    string[] imgflag = message.Body.Split(new string[] { Flag1 }, StringSplitOptions.None);
-                    if (imgflag.Length <= 1)
+                    string[] imgParts = message.Body.Split(new string[] { imgTagStart }, StringSplitOptions.None);
+                    if (imgParts.Length <= 1)
                     {
-                        Flag1 = "<img";
-                        imgflag = message.Body.Split(new string[] { Flag1 }, StringSplitOptions.None);
+                        imgTagStart = "<img";
+                        imgParts = message.Body.Split(new string[] { imgTagStart }, StringSplitOptions.None);
                     }
-                    if (imgflag.Length > 1)
+                    if (imgParts.Length > 1)
                     {
                         string imgsrc = string.Empty;
 
-                        for (int i = 1; i < imgflag.Length; i++)
+                        for (int i = 1; i < imgParts.Length; i++)
                         {
-                            string imgtag = Flag1 + imgflag[i];
+                            string imgtag = imgTagStart + imgParts[i];
 
                             int iendImgTag = imgtag.IndexOf(">");
 
                             if (iendImgTag > 0)
                             {
                                 img = imgtag.Substring(0, iendImgTag) + ">";
-                                int i1 = img.IndexOf("base64,") + 7;
-                                string imgsrc64 = img.Substring(i1, img.Length - i1 - 2);
-                                imgsrc64 = img.Substring(i1, imgsrc64.IndexOf("\""));
+                                int base64Start = img.IndexOf("base64,") + 7;
+                                string imgsrc64 = img.Substring(base64Start, img.Length - base64Start - 2);
+                                imgsrc64 = img.Substring(base64Start, imgsrc64.IndexOf("\""));
                                 byte[] imageBytes = Convert.FromBase64String(imgsrc64);
                                 string imgtype = img.Substring(img.IndexOf("image/"), img.IndexOf("base64") - img.IndexOf("image/"));
 
@@ -2000,15 +1999,15 @@ namespace SelraNia.Distribution.Service.WebDAV
                                 inLineImage.ContentId = "image" + idx++;
                                 inLineImage.TransferEncoding = System.Net.Mime.TransferEncoding.Base64;
                                 body = body.Replace(img, "<img alt=\"\" src =\"cid:" + inLineImage.ContentId + "\" />");
-                                objAImage.Add(inLineImage);
+                                inlineImages.Add(inLineImage);
                             }
                         }
 
-                        if (objAImage.Count > 0)
+                        if (inlineImages.Count > 0)
                         {
                             AlternateView htmlBody = AlternateView.CreateAlternateViewFromString(body, null, System.Net.Mime.MediaTypeNames.Text.Html);
-                            for (int i = 0; i < objAImage.Count; i++)
-                                htmlBody.LinkedResources.Add(objAImage[i]);
+                            for (int i = 0; i < inlineImages.Count; i++)
+                                htmlBody.LinkedResources.Add(inlineImages[i]);
 
                             mail.AlternateViews.Add(htmlBody);
                             Log.GetLog().Debug("Changed " + idx + " images from base64 to CID for email preview purposes");
@@ -2268,15 +2267,12 @@ namespace SelraNia.Distribution.Service.WebDAV
         {
             string culture = System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName;
             string format = culture.Equals("he", StringComparison.InvariantCultureIgnoreCase) ? "{1} {0}" : "{0} {1}";            
-            string value = string.Format(format, this.GetDocStatusName(doc), this.GetDocTypeName(doc));
-
-            return value;
+            return string.Format(format, this.GetDocStatusName(doc), this.GetDocTypeName(doc));
         }
 
         private string GetDocStatusName(Doc doc)
         {
-            string result = SelraNia.Shared.Resources.Enums.StatusEnum.ResourceManager.GetString(doc.Status.ToString());
-            return result;
+            return SelraNia.Shared.Resources.Enums.StatusEnum.ResourceManager.GetString(doc.Status.ToString());
         }
 
         private string GetMessageBody(CDocDataSet doc, Principal principal)
@@ -2324,8 +2320,8 @@ namespace SelraNia.Distribution.Service.WebDAV
                     List<Field> seperatorFields = new List<Field>();
                     List<string> seperatorDivs = new List<string>();
 
-                    string agr = System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName;
-                    string dir = agr.Equals("he", StringComparison.InvariantCultureIgnoreCase) ? "rtl" : "ltr";
+                    string languageCode = System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName;
+                    string dir = languageCode.Equals("he", StringComparison.InvariantCultureIgnoreCase) ? "rtl" : "ltr";
 
                     if (item != null && item.Template.ID > 0)
                     {
@@ -2337,22 +2333,22 @@ namespace SelraNia.Distribution.Service.WebDAV
                         if (seperatorFields.Count() > 0)
                         {
                             List<SelraNia.Common.ClientDataSets.CDocDataSet.CustomFieldsRow> customFieldRowsToRemove = new List<SelraNia.Common.ClientDataSets.CDocDataSet.CustomFieldsRow>();
-                            Dictionary<long, Object[]> AllrowsArr = new Dictionary<long, Object[]>();
+                            Dictionary<long, Object[]> removedRowValues = new Dictionary<long, Object[]>();
                            
                             foreach (SelraNia.Common.ClientDataSets.CDocDataSet.CustomFieldsRow row in doc.CustomFields)
                             {
-                                FieldsRelation fl = template.FieldRelations.FirstOrDefault(f => f.FieldID == row.FieldID);
-                                if (fl != null)
+                                FieldsRelation relation = template.FieldRelations.FirstOrDefault(f => f.FieldID == row.FieldID);
+                                if (relation != null)
                                 {
-                                    if (fl.Usage == (int)FieldUsageEnum.ItemCondition || fl.Usage == (int)FieldUsageEnum.ItemRequirement)
+                                    if (relation.Usage == (int)FieldUsageEnum.ItemCondition || relation.Usage == (int)FieldUsageEnum.ItemRequirement)
                                     {
                                         customFieldRowsToRemove.Add(row);
                                         object[] rowArr = new object[11]{ row["DocID"], row["FieldID"], row["PrincipalID"], row["StringValue"], row["IntValue"],
                             row["FloatValue"], row["DateValue"], row["FieldName"], row["FieldDisplayString"], row["FieldUsage"], row["FieldDataType"]};
                                
-                                        if (!AllrowsArr.ContainsKey(row.FieldID))
+                                        if (!removedRowValues.ContainsKey(row.FieldID))
                                         {
-                                            AllrowsArr.Add(row.FieldID, rowArr);
+                                            removedRowValues.Add(row.FieldID, rowArr);
                                         }
                                     }
                                 }
@@ -2362,53 +2358,53 @@ namespace SelraNia.Distribution.Service.WebDAV
                                 doc.CustomFields.Rows.Remove(row);
                             }
                             SelraNia.Common.ClientDataSets.CDocDataSet.CustomFieldsDataTable cf = new SelraNia.Common.ClientDataSets.CDocDataSet.CustomFieldsDataTable();
-                            bool addDiv = false;
+                            bool separatorHidden = false;
                             foreach (FieldsRelation field in template.FieldRelations.Where(f => f.Usage == (int)FieldUsageEnum.ItemCondition || f.Usage == (int)FieldUsageEnum.ItemRequirement))
                             {
                                 Field currentFieldInfo = template.Fields.FirstOrDefault(f => f.FieldID == field.FieldID);
                                 int rowsBefore = doc.CustomFields.Count;
-                                if (AllrowsArr.ContainsKey(field.FieldID))
+                                if (removedRowValues.ContainsKey(field.FieldID))
                                 {
-                                    if (addDiv)
+                                    if (separatorHidden)
                                     {
                                         hiddenFieldsDueInRules.Add(field.FieldID.ToString());
                                     }
 
-                                    doc.CustomFields.Rows.Add(AllrowsArr[field.FieldID]);
+                                    doc.CustomFields.Rows.Add(removedRowValues[field.FieldID]);
                                 }
                                 else
                                 {
-                                    FieldDefaults fd = template.FieldDefaults.FirstOrDefault(f => f.CustomFieldID == field.FieldID);
+                                    FieldDefaults fieldDefault = template.FieldDefaults.FirstOrDefault(f => f.CustomFieldID == field.FieldID);
                                     if (currentFieldInfo != null && currentFieldInfo.DataType == (int)FieldTypeEnum.Group && currentFieldInfo.Extra.StartsWith("ABSeperator"))
                                     {
-                                        addDiv = false;
+                                        separatorHidden = false;
 
                                         if (hiddenFieldsDueInRules.Contains(field.FieldID.ToString()))
                                         {
-                                            addDiv = true;
+                                            separatorHidden = true;
                                         }
 
-                                        string mod = currentFieldInfo.Extra.Split(new string[] { "_" }, StringSplitOptions.None)[1];
-                                        string value = (fd != null) ? fd.Value : string.Empty;
-                                        string div = "<div>__________________________________________________________________________________________</div>";
-                                        string div2 = "<div  >";
-                                        switch (mod)
+                                        string separatorMode = currentFieldInfo.Extra.Split(new string[] { "_" }, StringSplitOptions.None)[1];
+                                        string value = (fieldDefault != null) ? fieldDefault.Value : string.Empty;
+                                        string lineDiv = "<div>__________________________________________________________________________________________</div>";
+                                        string separatorDiv = "<div  >";
+                                        switch (separatorMode)
                                         {
                                             case "2":
-                                                div2 += value + div;
+                                                separatorDiv += value + lineDiv;
                                                 break;
                                             case "3":
-                                                div2 += div + value + div;
+                                                separatorDiv += lineDiv + value + lineDiv;
                                                 break;
                                             default:
-                                                div2 += div + value;
+                                                separatorDiv += lineDiv + value;
                                                 break;
                                         }
-                                        div2 += "</div>";
-                                        seperatorDivs.Add(div2);
+                                        separatorDiv += "</div>";
+                                        seperatorDivs.Add(separatorDiv);
 
-                                        object[] rowArr = new object[11] { doc.Docs[0].DocID, currentFieldInfo.FieldID, 0, div2, null, 
-                                null, null, currentFieldInfo.Extra ,div2, field.Usage, currentFieldInfo.DataType};
+                                        object[] rowArr = new object[11] { doc.Docs[0].DocID, currentFieldInfo.FieldID, 0, separatorDiv, null, 
+                                null, null, currentFieldInfo.Extra ,separatorDiv, field.Usage, currentFieldInfo.DataType};
                                         doc.CustomFields.Rows.Add(rowArr);
                                     }
                                 }
@@ -3007,8 +3003,8 @@ namespace SelraNia.Distribution.Service.WebDAV
                 if (IsExternalReplyLicenseOk(principal.EntityID, user.EmailPrimary, user.UserType) && accountID == principal.EntityID)
                 {
                     string messageLinks = string.Empty;
-                    string editLinks = string.Empty;
-                    string createEdit = string.Empty;
+                    string completeLink = string.Empty;
+                    string editLink = string.Empty;
 
                         if (document.CanAddActivity)
                         {
@@ -3025,21 +3021,21 @@ namespace SelraNia.Distribution.Service.WebDAV
                             string createEditSeparator = (messageLinks != string.Empty ? ", " : "");
                             if (user.IsWebClient())
                             {
-                                createEdit = createEditSeparator + string.Format(ServerStrings.EditLinkTitle, "'" + PathHelper.CreateEditItemRef(principal.EntityID, document.DocID, (DocTypeEnum)document.DocType, url, null) + "'");
+                                editLink = createEditSeparator + string.Format(ServerStrings.EditLinkTitle, "'" + PathHelper.CreateEditItemRef(principal.EntityID, document.DocID, (DocTypeEnum)document.DocType, url, null) + "'");
                                 createEditSeparator = ", ";
                             }
-                            editLinks = createEditSeparator + this.CreateExternalLink(new GatewaySession(principal.EntityID, document.DocID, GatewayAction.Complete), DistributionStrings.ExternalCompleteLinkTitle);
+                            completeLink = createEditSeparator + this.CreateExternalLink(new GatewaySession(principal.EntityID, document.DocID, GatewayAction.Complete), DistributionStrings.ExternalCompleteLinkTitle);
                         }
 
                         if (messageLinks != string.Empty)
                         {
                             emailBody += string.Format(ServerStrings.MailLinks, messageLinks);
-                            emailBody += (createEdit != string.Empty ? createEdit : "");
-                            emailBody += (editLinks != string.Empty ? editLinks : "");
+                            emailBody += (editLink != string.Empty ? editLink : "");
+                            emailBody += (completeLink != string.Empty ? completeLink : "");
                         }
-                        else if (editLinks != string.Empty)
+                        else if (completeLink != string.Empty)
                         {
-                            emailBody += createEdit != string.Empty ? string.Format(ServerStrings.MailLinks, createEdit) + editLinks : string.Format(ServerStrings.MailLinks, editLinks);
+                            emailBody += editLink != string.Empty ? string.Format(ServerStrings.MailLinks, editLink) + completeLink : string.Format(ServerStrings.MailLinks, completeLink);
                         }
                 }
             }
