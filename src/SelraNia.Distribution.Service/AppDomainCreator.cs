@@ -18,13 +18,13 @@ namespace SelraNia.Distribution.Service
         public AppDomain CreateDomainFromDirectory(string baseDirectory, string privateBin, string friendlyName, string configFile)
         {
             Log.GetLog().Debug("Entering CreateDomainFromDirectory, baseDirectory: " + baseDirectory + ", privateBin: " + privateBin + ", friendlyName:" + friendlyName + ", configFile: " + configFile);
-            AppDomainSetup currentSetup = new AppDomainSetup();
-            currentSetup.ApplicationBase = baseDirectory;
-            currentSetup.PrivateBinPath = privateBin;
-            currentSetup.ConfigurationFile = configFile;
-            AppDomain currentDom = AppDomain.CreateDomain(friendlyName, AppDomain.CurrentDomain.Evidence, currentSetup);
-            Log.GetLog().Debug("Exiting CreateDomainFromDirectory appDomain: " + (currentDom != null ? currentDom.FriendlyName : "null"));
-            return currentDom;
+            AppDomainSetup setup = new AppDomainSetup();
+            setup.ApplicationBase = baseDirectory;
+            setup.PrivateBinPath = privateBin;
+            setup.ConfigurationFile = configFile;
+            AppDomain newDomain = AppDomain.CreateDomain(friendlyName, AppDomain.CurrentDomain.Evidence, setup);
+            Log.GetLog().Debug("Exiting CreateDomainFromDirectory appDomain: " + (newDomain != null ? newDomain.FriendlyName : "null"));
+            return newDomain;
         }
     }
 }

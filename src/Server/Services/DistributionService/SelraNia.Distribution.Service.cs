@@ -457,7 +457,7 @@ namespace SelraNia.Distribution.Service
         }
         private void OnTimerElapsed()
         {
-            DistributionEventArgs ie = null;
+            DistributionEventArgs eventArgs = null;
             WriteLogEntry("Checking distribution queue.", DistributionLogLevel.Debug);
             lock (objLock)
             {
@@ -500,7 +500,6 @@ namespace SelraNia.Distribution.Service
                                     catch (Exception ex)
                                     {
                                         WriteLogEntry(string.Format("Failed to distribute reminder for entityID: {0} and principalID {1}.", reminders[i].EntityID, reminders[i].PrincipalID), DistributionLogLevel.Error, ex);
-                                        distributed = distributed;
                                     }
                                 }
                                 if (!distributed && reminders[i].EntityType == DistributionEntityTypeEnum.InfoCenter)
@@ -529,12 +528,12 @@ namespace SelraNia.Distribution.Service
                 else
                 {
                     WriteLogEntry("Getting next items in queue...", DistributionLogLevel.Debug);
-                    while (DitributionCommands.GetAndMarkNextDistribution(serviceID, ref entryID, ref retries, ref ie))
+                    while (DitributionCommands.GetAndMarkNextDistribution(serviceID, ref entryID, ref retries, ref eventArgs))
                     {
                         try
                         {
                             shouldDelete = true;
-                            WriteLogEntry(string.Format("Handling event of type {0}. service id: {1}, entry id: {2}", ie.EventType.ToString(), serviceID, entryID), DistributionLogLevel.Debug);
+                            WriteLogEntry(string.Format("Handling event of type {0}. service id: {1}, entry id: {2}", eventArgs.EventType.ToString(), serviceID, entryID), DistributionLogLevel.Debug);
                             if (retries > retriesLimit)
                             {
                                 WriteLogEntry("Number of retries exceeded its limit.", DistributionLogLevel.Debug);
@@ -546,7 +545,7 @@ namespace SelraNia.Distribution.Service
                                 try
                                 {
                                     WebDAVDistributor.FillExternalUsersDic();
-                                    shouldDelete &= distributors[i].Distribute(ie);
+                                    shouldDelete &= distributors[i].Distribute(eventArgs);
                                 }
                                 catch (Exception ex)
                                 {
@@ -559,12 +558,12 @@ namespace SelraNia.Distribution.Service
                             {
                                 WriteLogEntry("Event handled successfully.", DistributionLogLevel.Debug);
                                 DitributionCommands.DeleteHandledDistribution(entryID);
-                                if (ie.EntityType == DistributionEntityTypeEnum.Scheduler)
-                                    FeatureLogic.Instance.LogFeatureUsage(FeatureCode.Scheduler, 0, ie.ExtendedProperties);
+                                if (eventArgs.EntityType == DistributionEntityTypeEnum.Scheduler)
+                                    FeatureLogic.Instance.LogFeatureUsage(FeatureCode.Scheduler, 0, eventArgs.ExtendedProperties);
                             }
                             else
                             {
-                                WriteLogEntry(string.Format("Failed handling event of type: {0}\r\nEntryID is {1}.\r\nMarking for retry...", ie.EventType.ToString(), entryID), DistributionLogLevel.Warn);
+                                WriteLogEntry(string.Format("Failed handling event of type: {0}\r\nEntryID is {1}.\r\nMarking for retry...", eventArgs.EventType.ToString(), entryID), DistributionLogLevel.Warn);
                                 DitributionCommands.MarkForRetry(entryID, DateTime.Now.AddMinutes(retryInterval));
                             }
                         }
@@ -582,7 +581,7 @@ namespace SelraNia.Distribution.Service
                         }
                         finally
                         {
-                            WriteLogEntry(string.Format("Finish handling event of type {0}. service id: {1}, entry id: {2}", ie.EventType.ToString(), serviceID, entryID), DistributionLogLevel.Debug);
+                            WriteLogEntry(string.Format("Finish handling event of type {0}. service id: {1}, entry id: {2}", eventArgs.EventType.ToString(), serviceID, entryID), DistributionLogLevel.Debug);
                         }
                     }
                 }
@@ -784,22 +783,22 @@ namespace SelraNia.Distribution.Service
             if (parameter.StartsWith("mailto:"))
             {
                 string[] tokens = parameter.Split(new char[] { ':', '?', '=', '&' });
-                SelraNia.Common.Types.AlertDetails eventInfo = new SelraNia.Common.Types.AlertDetails();
+                SelraNia.Common.Types.AlertDetails alertDetails = new SelraNia.Common.Types.AlertDetails();
                 string tempFrom = GetMailParameter(tokens, "mailto");
                 string tempSubject = GetMailParameter(tokens, "subject");
                 string tempBody = GetMailParameter(tokens, "body");
-                eventInfo.From = tempFrom;
-                eventInfo.To = tempFrom;
-                eventInfo.Subject = tempSubject == null ? null : Uri.UnescapeDataString(tempSubject);
-                eventInfo.Body = tempBody == null ? null : Uri.UnescapeDataString(tempBody);
-                if (string.IsNullOrEmpty(eventInfo.Subject))
+                alertDetails.From = tempFrom;
+                alertDetails.To = tempFrom;
+                alertDetails.Subject = tempSubject == null ? null : Uri.UnescapeDataString(tempSubject);
+                alertDetails.Body = tempBody == null ? null : Uri.UnescapeDataString(tempBody);
+                if (string.IsNullOrEmpty(alertDetails.Subject))
                 {
-                    eventInfo.Subject = "No subject";
+                    alertDetails.Subject = "No subject";
                 }
-                DistributionEventArgs details = AdminLogic.CreateEmailEventArgs(eventInfo);
+                DistributionEventArgs eventArgs = AdminLogic.CreateEmailEventArgs(alertDetails);
                 for (int i = 0; i < distributors.Length; i++)
                 {
-                    distributors[i].Distribute(details);
+                    distributors[i].Distribute(eventArgs);
                 }
             }
         }
