@@ -45,9 +45,9 @@ namespace SelraNia.Distribution.Service.WebDAV
 {
     class WebDAVDistributor : IDistributor
     {
-        #region　Methods
+        #region Methods
 
-        #region　IDistributor
+        #region IDistributor
 
         public void Initialize(DistributionService service)
         {
@@ -308,7 +308,7 @@ namespace SelraNia.Distribution.Service.WebDAV
         }
 
         #endregion
-        #region　Private
+        #region Private
 
         private bool DistributeDocument(DistributionEventArgs args)
         {
@@ -3087,7 +3087,7 @@ namespace SelraNia.Distribution.Service.WebDAV
             return text.IndexOf("<html", StringComparison.InvariantCultureIgnoreCase) != -1;
         }
 
-        #region　Docs
+        #region Docs
 
         private bool IsDocRepliable(Doc doc)
         {
